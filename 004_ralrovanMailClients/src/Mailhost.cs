@@ -1,0 +1,129 @@
+using ralrovan;
+using System.Web;
+using System;
+using System.Text;
+using System.Drawing;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net;
+
+namespace ralrovan.MailClients
+{
+    class Mailhost : MailClient
+    {
+        String strPage;
+        String gLogin;
+        String iloscINBOX;
+        HttpClient httpClient;
+        public Mailhost()
+        {
+            Capacity = 100;
+            Attachment = 8;
+            Information = "Hosting p2m";
+            Name = "mailhost.example";
+            Host = "mailhost.example";
+            Icon = braraRix.Properties.Resource.favicon;
+            CanRegister = false;
+            CanDownload = true;
+            CanDownloadPOP3 = true;
+            CanUploadHTTP = true;
+            CanUploadSMTP = true;
+            CanForward = true;
+            POP3Server = "mail.mailhost.example";
+            POP3Port = 110;
+            SMTPServer = "mail.mailhost.example";
+            SMTPPort = 587;
+            SMTPSSL = false;
+            ResumeSupported = false;
+        }
+        public override MailClient NewInstance()
+        {
+            return new Mailhost();
+        }
+        public override void Login(String strLogin, String strPassword)
+        {
+            httpClient = new HttpClient();
+            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/login.php");
+            if (strPage == "") throw new Exception(ExceptionClass.strSerwerNotResponse);
+            gLogin = UE(strLogin);
+            String post = "login_username=" + UE(strLogin) + "@mailhost.example&secretkey=" + UE(strPassword) + "&js_autodetect_results=1&just_logged_in=1";
+            strPage = httpClient.POSTResponse("http://mailhost.example/squirrelmail/src/redirect.php", post);
+            if (strPage.Contains("Unknown user or password incorrect"))
+            {
+                throw new Exception(ExceptionClass.strBadUserNameOrPassword);
+            }
+            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/right_main.php");
+            iloscINBOX = Tools.FindBetween(strPage, "Toggle All", "(", " total");
+        }
+        public override void Logout()
+        {
+            if (httpClient != null)
+            {
+                httpClient.GETResponse("http://mailhost.example/squirrelmail/src/signout.php");
+                httpClient.Clean();
+                httpClient = null;
+            }
+        }
+        public override String GetQuota()
+        {
+            return "Wiadomości: " + iloscINBOX;
+        }
+        public override HttpWebResponse GetAttachment(MailHeader mh, int start)
+        {
+            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/" + mh.strLink);
+            String url = "http://mailhost.example/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
+            return httpClient.StreamResponse2(url, start);
+        }
+        public override MailHeader[] GetMails(byte[] crc32, int segments,string HashCodeClear)
+        {
+            MailHeader mh = new MailHeader();
+            List<MailHeader> temp = new List<MailHeader>();
+            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
+            String[] mails = strPage.Split(new String[] { "\"checkbox\" name" }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 1; i < mails.Length; i++)
+            {
+                mh = new MailHeader();
+                if (mails[i].Contains("<small>+</small>"))
+                {
+                    mh = new MailHeader();
+                    mh.strLink = Tools.FindBetween(mails[i], "href=\"", "\"").Replace("&amp;", "&");
+                    mh.strSubject = HttpUtility.HtmlDecode(Tools.FindBetween(mails[i], "href=\"", ">", "<"));
+                    temp.Add(mh);
+                }
+            }
+            return Tools.FilterMails(temp, crc32, segments, HashCodeClear);
+        }
+        public override void Forward(String[] to, MailHeader mh)
+        {
+            String strTo = "";
+            foreach (String s in to) strTo += s + ", ";
+            strTo = strTo.Remove(strTo.Length - 2);
+            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/" + mh.strLink);
+            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
+            String post = "smtoken=" + Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") +
+                          "&startMessage=" + Tools.FindBetween(strPage, "startMessage\" value=\"", "\"") +
+                          "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") +
+                          "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") +
+                          "&send_to=" + strTo +
+                          "&send_to_cc=&send_to_bcc=&subject=" + mh.strSubject + "&mailprio=3" +
+                          "&body=" + Tools.Rand(6) +
+                          "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin + "@mailhost.example" +
+                                     "&smaction=forward&mailbox=INBOX&composesession=" + Tools.FindBetween(strPage, "composesession\" value=\"", "\"") +
+                                     "&querystring=" + Tools.FindBetween(strPage, "querystring\" value=\"", "\"").Replace("&amp;", "&") +
+                                     "&attachments=" + Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
+            strPage = httpClient.POSTResponse("http://mailhost.example/squirrelmail/src/compose.php", post);
+            if (!strPage.Contains("Toggle All")) throw new Exception("Błąd wysyłania");
+
+        }
+
+        String UE(String text)
+        {
+            return HttpUtility.UrlEncode(text, System.Text.Encoding.GetEncoding("utf-8"));
+        }
+        long time()
+        {
+            DateTime d1 = new DateTime(1970, 1, 1, 0, 0, 0, 0, new GregorianCalendar(), DateTimeKind.Utc);
+            return (DateTime.UtcNow.Ticks - d1.Ticks) / TimeSpan.TicksPerMillisecond;
+        }
+    }
+}
