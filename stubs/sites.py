@@ -1,0 +1,163 @@
+#!/usr/bin/env python3
+"""Stand-in for the web sites that the parts drive, which can't be had here: SquirrelMail at s2.p2y.eu,
+p2y.org and mailhost.example. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
+https inside CONNECT tunnels with a certificate made at start and written where Mono trusts it
+(DIR/.mono/new-certs/Trust, for XDG_CONFIG_HOME=DIR). State lives in memory, seeded from sites.json
+or --seed FILE. http://sites/sessions lists each account's sign-ins and live sessions.
+Usage: sites.py --dir DIR [--seed FILE]; the port is written to DIR/port once it listens."""
+import argparse, html, http.server, json, os, ssl, subprocess, threading, traceback, uuid
+from urllib.parse import parse_qs, urlsplit
+
+ACCOUNTS, SESSIONS, SIGNINS, LOCK = {}, {}, {}, threading.Lock()
+SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
+
+
+class Request:
+    def __init__(self, handler, https):
+        url = urlsplit(handler.path)
+        self.host = (url.hostname or handler.headers.get("Host", "")).split(":")[0]
+        self.https, self.method, self.path = https, handler.command, url.path
+        self.query = {k: v[0] for k, v in parse_qs(url.query).items()}
+        body = handler.rfile.read(int(handler.headers.get("Content-Length", 0)))
+        self.form = {k: v[0] for k, v in parse_qs(body.decode("utf-8", "replace"), keep_blank_values=True).items()}
+        self.cookies = dict(c.strip().split("=", 1) for c in handler.headers.get("Cookie", "").split(";") if "=" in c)
+
+    def user(self, cookie):
+        return SESSIONS.get(self.cookies.get(cookie))
+
+
+def page(text, status=200, headers=()):
+    return status, [("Content-Type", "text/html; charset=utf-8")] + list(headers), text.encode()
+
+
+def sign_in(user, cookie):
+    sid = uuid.uuid4().hex
+    SESSIONS[sid] = user
+    SIGNINS[user] = SIGNINS.get(user, 0) + 1
+    return "Set-Cookie", cookie + "=" + sid + "; path=/"
+
+
+def deliver(sender, to, mail):
+    """A copy of mail, with its attachment, for each address in to that is an account here."""
+    for address in (a.strip() for a in to.split(",")):
+        if address in ACCOUNTS:
+            box = ACCOUNTS[address]["mails"]
+            box.append(dict(mail, id=len(box) + 1, **{"from": sender}))
+
+
+def squirrel(req):
+    user = req.user("SQMSESSID")
+    name = req.path.rsplit("/", 1)[-1]
+    if name == "login.php":
+        return page('<form action="redirect.php" method="post"><input name="login_username"><input name="secretkey" type="password"></form>')
+    if name == "redirect.php":
+        account = ACCOUNTS.get(req.form.get("login_username"))
+        if not account or account["password"] != req.form.get("secretkey"):
+            return page("<p>Unknown user or password incorrect.</p>")
+        return page("<p>Signed in</p>", headers=[sign_in(req.form["login_username"], "SQMSESSID")])
+    if not user:
+        return page("<p>You must be logged in to access this page.</p>", 403)
+    if name == "signout.php":
+        del SESSIONS[req.cookies["SQMSESSID"]]
+        return page("<p>You have been successfully signed out.</p>")
+    mails = ACCOUNTS[user]["mails"]
+    mail = next((m for m in mails if str(m["id"]) == (req.query.get("passed_id") or req.form.get("passed_id"))), None)
+    if name == "right_main.php" or name == "compose.php" and req.method == "POST":
+        if req.method == "POST":
+            if req.form.get("smtoken") != req.cookies["SQMSESSID"] or not mail:
+                return page("<p>This page appears to have been called incorrectly.</p>", 400)
+            deliver(user, req.form["send_to"], {"subject": req.form["subject"], "attachment": mail.get("attachment")})
+        rows = "".join('<tr><td><input type="checkbox" name="msg[%d]" value="%d"></td><td>%s</td><td><a href="read_body.php?mailbox=INBOX&amp;passed_id=%d&amp;startMessage=1">%s</a>%s</td></tr>'
+                       % (i, m["id"], html.escape(m["from"]), m["id"], html.escape(m["subject"]), "<small>+</small>" if m.get("attachment") else "")
+                       for i, m in enumerate(mails))
+        return page('<p>INBOX <a href="#">Toggle All</a> (%d total)</p><table>%s</table>' % (len(mails), rows))
+    if not mail:
+        return page("<p>Message not found</p>", 404)
+    if name == "read_body.php":
+        part = mail.get("attachment")
+        links = '<a href="/squirrelmail/src/compose.php?passed_id=%d&amp;mailbox=INBOX&amp;startMessage=1&amp;smaction=forward">Forward</a>' % mail["id"]
+        if part:
+            links += '<b>Attachments:</b> %s <a href="download.php?absolute_dl=true&amp;passed_id=%d&amp;mailbox=INBOX&amp;ent_id=2">Download</a>' % (html.escape(part["name"]), mail["id"])
+        return page("<p>%s</p>%s" % (html.escape(mail["subject"]), links))
+    if name == "download.php" and mail.get("attachment"):
+        return 200, [("Content-Type", "application/octet-stream")], mail["attachment"]["text"].encode()
+    if name == "compose.php":
+        fields = dict(smtoken=req.cookies["SQMSESSID"], startMessage=1, session=1, passed_id=mail["id"], composesession=1,
+                      querystring="mailbox=INBOX&amp;startMessage=1", attachments=html.escape(json.dumps([mail["attachment"]["name"]])))
+        return page("<form>%s</form>" % "".join('<input type="hidden" name="%s" value="%s">' % f for f in fields.items()))
+    return page("Not found", 404)
+
+
+def admin(req):
+    live = {}
+    for user in SESSIONS.values():
+        live[user] = live.get(user, 0) + 1
+    return page("".join("%s %d %d\n" % (u, n, live.get(u, 0)) for u, n in SIGNINS.items()))
+
+
+def route(req):
+    if req.host in SQUIRREL:
+        return squirrel(req)
+    if req.host == "sites":
+        return admin(req)
+    return page("Unknown host " + req.host, 502)
+
+
+class Handler(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def do_CONNECT(self):
+        self.send_response(200)
+        self.end_headers()
+        Handler(self.server.context.wrap_socket(self.connection, server_side=True), self.client_address, self.server)
+        self.close_connection = True
+
+    def do_GET(self):
+        try:
+            with LOCK:
+                status, headers, body = route(Request(self, isinstance(self.connection, ssl.SSLSocket)))
+        except Exception:
+            traceback.print_exc()
+            status, headers, body = page("Internal error", 500)
+        self.send_response(status)
+        for header in headers + [("Content-Length", str(len(body)))]:
+            self.send_header(*header)
+        self.end_headers()
+        self.wfile.write(body)
+
+    do_POST = do_GET
+
+    def log_message(self, *args):
+        pass
+
+
+def main():
+    parser = argparse.ArgumentParser()
+    parser.add_argument("--dir", required=True)
+    parser.add_argument("--seed", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "sites.json"))
+    args = parser.parse_args()
+    with open(args.seed, encoding="utf-8") as f:
+        ACCOUNTS.update(json.load(f)["accounts"])
+    for account in ACCOUNTS.values():
+        for i, mail in enumerate(account["mails"]):
+            mail["id"] = i + 1
+    cert, key = os.path.join(args.dir, "sites.pem"), os.path.join(args.dir, "sites.key")
+    names = ",".join("DNS:" + host for host in ("mail.bg", "mini.mail.bg", "p2m.me"))
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-subj", "/CN=sites",
+                    "-addext", "subjectAltName=" + names, "-keyout", key, "-out", cert], check=True, capture_output=True)
+    trust = os.path.join(args.dir, ".mono", "new-certs", "Trust")
+    os.makedirs(trust, exist_ok=True)
+    subject_hash = subprocess.run(["openssl", "x509", "-hash", "-noout", "-in", cert], check=True, capture_output=True, text=True).stdout.strip()
+    with open(cert) as src, open(os.path.join(trust, subject_hash + ".0"), "w") as dst:
+        dst.write(src.read())
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Handler)
+    server.daemon_threads = True
+    server.context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    server.context.load_cert_chain(cert, key)
+    with open(os.path.join(args.dir, "port"), "w") as f:
+        f.write(str(server.server_address[1]))
+    server.serve_forever()
+
+
+if __name__ == "__main__":
+    main()
