@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the web sites that the parts drive, which can't be had here: SquirrelMail at s2.p2y.eu,
-p2y.org and mailhost.example. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
+p2y.org and mailhost.example, mail.bg with mini.mail.bg. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
 https inside CONNECT tunnels with a certificate made at start and written where Mono trusts it
 (DIR/.mono/new-certs/Trust, for XDG_CONFIG_HOME=DIR). State lives in memory, seeded from sites.json
 or --seed FILE. http://sites/sessions lists each account's sign-ins and live sessions.
@@ -8,7 +8,7 @@ Usage: sites.py --dir DIR [--seed FILE]; the port is written to DIR/port once it
 import argparse, html, http.server, json, os, ssl, subprocess, threading, traceback, uuid
 from urllib.parse import parse_qs, urlsplit
 
-ACCOUNTS, SESSIONS, SIGNINS, LOCK = {}, {}, {}, threading.Lock()
+ACCOUNTS, SESSIONS, SIGNINS, SHOWN, LOCK = {}, {}, {}, {}, threading.Lock()
 SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 
 
@@ -88,6 +88,61 @@ def squirrel(req):
     return page("Not found", 404)
 
 
+def mailbg(req):
+    if req.host == "mail.bg":
+        user = req.user("mailbg")
+        if req.path == "/auth/login":
+            address = req.form.get("user", "")
+            account = ACCOUNTS.get(address, {})
+            if account.get("blocked"):
+                return page('<a href="/wuserpass/user/%s">Профилът е блокиран</a>' % address.split("@")[0])
+            if account.get("password") == req.form.get("pass") and address.endswith("@mail.bg"):
+                return page("", 302, [sign_in(address, "mailbg"), ("Location", "/")])
+        if req.path == "/auth/logout/":
+            for sid in [sid for sid, u in SESSIONS.items() if u == user]:
+                del SESSIONS[sid]
+            return page("", 302, [("Location", "/")])
+        if not user:
+            return page('<form action="https://mail.bg/auth/login" method="post"><input name="user"><input name="pass"></form>')
+        used = sum(len(m["subject"]) + len((m.get("attachment") or {}).get("text", "")) for m in ACCOUNTS[user]["mails"])
+        return page('<p>Здравей, %s</p><span class="quota_text">Заето (%.1f KB от 20 GB)</span>' % (user.split("@")[0], used / 1024.0))
+    user, sid = req.user("minibg"), req.cookies.get("minibg")
+    if req.path == "/auth/login":
+        account = ACCOUNTS.get(req.form.get("username"))
+        if account and account["password"] == req.form.get("password"):
+            return page("", 302, [sign_in(req.form["username"], "minibg"), ("Location", "/mailbox/view/folder/inbox")])
+    if not user:
+        return page('<form action="/auth/login" method="post"><input name="username"><input name="password"></form>')
+    mails = ACCOUNTS[user]["mails"]
+    if req.path.startswith("/mailbox/more/"):
+        SHOWN[sid] = SHOWN.get(sid, 2) + 2
+        return page("<p>OK</p>")
+    if req.path.startswith("/mailbox/view"):
+        shown = mails[:SHOWN.get(sid, 2)]
+        items = "".join('<li><a class="mail_texts" href="/message/view/id/%d"><span class="mail_subject">%s</span></a></li>'
+                        % (m["id"], html.escape(m["subject"])) for m in shown)
+        more = '<a href="/mailbox/more/folder/inbox/flag/all">..</a>' if len(shown) < len(mails) else ""
+        return page("<p>%s</p><ul>%s</ul>%s" % (user, items, more))
+    mail = next((m for m in mails if str(m["id"]) == (req.path.split("/id/") + [req.form.get("reuid")])[1].split("/")[0]), None)
+    if not mail:
+        return page("Not found", 404)
+    part = mail.get("attachment")
+    if req.path.startswith("/message/view/"):
+        text = '<a href="/message/forward/id/%d">Препрати</a><h1>%s</h1>' % (mail["id"], html.escape(mail["subject"]))
+        if part:
+            text += '<div class="attachments"><a href="/message/downloadattachment/id/%d/part/2">%s</a></div>' % (mail["id"], html.escape(part["name"]))
+        return page(text)
+    if req.path.startswith("/message/downloadattachment/") and part:
+        return 200, [("Content-Type", "application/octet-stream")], part["text"].encode()
+    if req.path.startswith("/message/forward/"):
+        field = '<input type="hidden" name="attachments[2]" value="%s">' % html.escape(part["name"]) if part else ""
+        return page('<form action="/message/send">%s<input type="hidden" name="reuid" value="%d"></form>' % (field, mail["id"]))
+    if req.path == "/message/send":
+        deliver(user, req.form["to"], {"subject": req.form["subject"], "attachment": part if part and req.form.get("attachments[2]") == part["name"] else None})
+        return page('<ul class="messages_list"></ul>')
+    return page("Not found", 404)
+
+
 def admin(req):
     live = {}
     for user in SESSIONS.values():
@@ -98,6 +153,8 @@ def admin(req):
 def route(req):
     if req.host in SQUIRREL:
         return squirrel(req)
+    if req.host in ("mail.bg", "mini.mail.bg"):
+        return mailbg(req)
     if req.host == "sites":
         return admin(req)
     return page("Unknown host " + req.host, 502)
