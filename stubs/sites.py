@@ -1,14 +1,15 @@
 #!/usr/bin/env python3
 """Stand-in for the web sites that the parts drive, which can't be had here: SquirrelMail at s2.p2y.eu,
-p2y.org and mailhost.example, mail.bg with mini.mail.bg. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
+p2y.org and mailhost.example, mail.bg with mini.mail.bg, wrzuc.to with its download hosts, myupload.dk. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
 https inside CONNECT tunnels with a certificate made at start and written where Mono trusts it
 (DIR/.mono/new-certs/Trust, for XDG_CONFIG_HOME=DIR). State lives in memory, seeded from sites.json
-or --seed FILE. http://sites/sessions lists each account's sign-ins and live sessions.
+or --seed FILE. http://sites/sessions lists each account's sign-ins and live sessions, http://sites/uploads
+the files uploaded to myupload.dk.
 Usage: sites.py --dir DIR [--seed FILE]; the port is written to DIR/port once it listens."""
-import argparse, html, http.server, json, os, ssl, subprocess, threading, traceback, uuid
+import argparse, html, http.server, json, os, re, ssl, subprocess, threading, traceback, uuid
 from urllib.parse import parse_qs, urlsplit
 
-ACCOUNTS, SESSIONS, SIGNINS, SHOWN, LOCK = {}, {}, {}, {}, threading.Lock()
+ACCOUNTS, SESSIONS, SIGNINS, SHOWN, FILES, LINKS, UPLOADS, LOCK = {}, {}, {}, {}, {}, {}, {}, threading.Lock()
 SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 
 
@@ -20,6 +21,15 @@ class Request:
         self.query = {k: v[0] for k, v in parse_qs(url.query).items()}
         body = handler.rfile.read(int(handler.headers.get("Content-Length", 0)))
         self.form = {k: v[0] for k, v in parse_qs(body.decode("utf-8", "replace"), keep_blank_values=True).items()}
+        self.files, kind = {}, handler.headers.get("Content-Type", "")
+        if kind.startswith("multipart/form-data"):
+            for part in body.split(b"--" + kind.split("boundary=")[1].encode())[1:-1]:
+                head, data = part[2:-2].split(b"\r\n\r\n", 1)
+                fields = dict(re.findall(r'(\w+)="([^"]*)"', head.decode()))
+                if "filename" in fields:
+                    self.files[fields["name"]] = (fields["filename"], data)
+                else:
+                    self.form[fields["name"]] = data.decode()
         self.cookies = dict(c.strip().split("=", 1) for c in handler.headers.get("Cookie", "").split(";") if "=" in c)
 
     def user(self, cookie):
@@ -143,10 +153,49 @@ def mailbg(req):
     return page("Not found", 404)
 
 
+def wrzuc(req):
+    sid = req.cookies.get("wrzuc") or uuid.uuid4().hex
+    cookie = [("Set-Cookie", "wrzuc=%s; path=/; domain=.wrzuc.to" % sid)]
+    if req.host != "www.wrzuc.to":
+        token = req.path.rsplit("/", 1)[-1]
+        if req.path.startswith("/pobierz/") and token in LINKS:
+            return 200, [("Content-Type", "application/octet-stream")], FILES[LINKS.pop(token)]["text"].encode()
+        return page("Not found", 404)
+    if req.path == "/ajax/server/prepair" and req.form.get("plik") in FILES:
+        SESSIONS[sid] = "prepared:" + req.form["plik"]
+        return page('{"status":"ok"}', headers=cookie)
+    if req.path == "/ajax/server/download_link":
+        if SESSIONS.get(sid) != "prepared:" + req.form.get("file", ""):
+            return page('{"error":"Plik nie jest przygotowany"}', headers=cookie)
+        token = uuid.uuid4().hex
+        LINKS[token] = req.form["file"]
+        return page('{"server_id":"s1","download_link":"%s"}' % token, headers=cookie)
+    name = req.path.strip("/")[:-3]
+    if not req.path.endswith(".wt") or name not in FILES:
+        return page("<title>Nie znaleziono pliku</title><p>Plik nie istnieje.</p>", 404, cookie)
+    f = FILES[name]
+    return page('<title>%s</title><link rel="canonical" href="http://www.wrzuc.to/%s.wt"><table><tr class="info"><td>%s MiB</td></tr></table>'
+                '<script>$.post("/ajax/server/prepair", { plik: "%s" }, function() {});</script>'
+                % (html.escape(f["name"]), name, "{:,.2f}".format(len(f["text"].encode()) / 1048576.0), name), headers=cookie)
+
+
+def myupload(req):
+    if req.path.startswith("/handleupload/") and req.path[14:] in UPLOADS:
+        name, data = UPLOADS[req.path[14:]]
+        return page("<p>The following files were uploaded:</p><p>%s (%d B)</p>" % (html.escape(name), len(data)))
+    if req.method == "POST" and "1" in req.files and req.form.get("UPLOAD_IDENTIFIER"):
+        UPLOADS[req.form["UPLOAD_IDENTIFIER"]] = req.files["1"]
+        return page("<script>location.href='http://www.myupload.dk/handleupload/%s';</script>" % req.form["UPLOAD_IDENTIFIER"])
+    return page('<form method="post" enctype="multipart/form-data"><input type="hidden" name="UPLOAD_IDENTIFIER" value="%s">'
+                '<input type="hidden" name="total_uploads" value="1"><input type="file" name="1"><input type="submit" name="submit" value="Upload"></form>' % uuid.uuid4().hex)
+
+
 def admin(req):
     live = {}
     for user in SESSIONS.values():
         live[user] = live.get(user, 0) + 1
+    if req.path == "/uploads":
+        return page("".join("%s\t%s\n" % (name, data.decode("utf-8", "replace")) for name, data in UPLOADS.values()))
     return page("".join("%s %d %d\n" % (u, n, live.get(u, 0)) for u, n in SIGNINS.items()))
 
 
@@ -155,6 +204,10 @@ def route(req):
         return squirrel(req)
     if req.host in ("mail.bg", "mini.mail.bg"):
         return mailbg(req)
+    if req.host.endswith("wrzuc.to"):
+        return wrzuc(req)
+    if req.host == "www.myupload.dk":
+        return myupload(req)
     if req.host == "sites":
         return admin(req)
     return page("Unknown host " + req.host, 502)
@@ -194,7 +247,9 @@ def main():
     parser.add_argument("--seed", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "sites.json"))
     args = parser.parse_args()
     with open(args.seed, encoding="utf-8") as f:
-        ACCOUNTS.update(json.load(f)["accounts"])
+        seed = json.load(f)
+    ACCOUNTS.update(seed["accounts"])
+    FILES.update(seed["files"])
     for account in ACCOUNTS.values():
         for i, mail in enumerate(account["mails"]):
             mail["id"] = i + 1

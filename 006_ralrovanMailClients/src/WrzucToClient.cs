@@ -62,6 +62,7 @@ namespace ralrovan.MailClients
             Logger.Add(fsize);
             // strLink is reused here to carry the size text, and strSubject carries the page
             // title.
+            mh = new MailHeader();
             mh.strLink = fsize;
             mh.strSubject = fname;
             headery.Add(mh);
