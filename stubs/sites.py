@@ -1,15 +1,15 @@
 #!/usr/bin/env python3
 """Stand-in for the web sites that the parts drive, which can't be had here: SquirrelMail at s2.p2y.eu,
-p2y.org and mailhost.example, mail.bg with mini.mail.bg, wrzuc.to with its download hosts, myupload.dk. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
+p2y.org and mailhost.example, mail.bg with mini.mail.bg, wrzuc.to with its download hosts, myupload.dk, the p2m.me forum. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
 https inside CONNECT tunnels with a certificate made at start and written where Mono trusts it
 (DIR/.mono/new-certs/Trust, for XDG_CONFIG_HOME=DIR). State lives in memory, seeded from sites.json
 or --seed FILE. http://sites/sessions lists each account's sign-ins and live sessions, http://sites/uploads
 the files uploaded to myupload.dk.
 Usage: sites.py --dir DIR [--seed FILE]; the port is written to DIR/port once it listens."""
-import argparse, html, http.server, json, os, re, ssl, subprocess, threading, traceback, uuid
+import argparse, hashlib, html, http.server, json, os, re, ssl, subprocess, threading, traceback, uuid
 from urllib.parse import parse_qs, urlsplit
 
-ACCOUNTS, SESSIONS, SIGNINS, SHOWN, FILES, LINKS, UPLOADS, LOCK = {}, {}, {}, {}, {}, {}, {}, threading.Lock()
+ACCOUNTS, SESSIONS, SIGNINS, SHOWN, FILES, LINKS, UPLOADS, FORUM, FAILS, LOCK = {}, {}, {}, {}, {}, {}, {}, {}, {}, threading.Lock()
 SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 
 
@@ -190,6 +190,46 @@ def myupload(req):
                 '<input type="hidden" name="total_uploads" value="1"><input type="file" name="1"><input type="submit" name="submit" value="Upload"></form>' % uuid.uuid4().hex)
 
 
+def p2m(req):
+    sid = req.cookies.get("bbsessionhash")
+    token = sid[:12] if sid in SESSIONS else "guest"
+    if req.path == "/login.php":
+        user = req.form.get("vb_login_username")
+        if FORUM["users"].get(user) is not None and hashlib.md5(FORUM["users"][user].encode()).hexdigest() == req.form.get("vb_login_md5password"):
+            FAILS[user] = 0
+            return page("<p>Dziękujemy za zalogowanie się, %s.</p>" % html.escape(user), headers=[sign_in(user, "bbsessionhash")])
+        FAILS[user] = FAILS.get(user, 0) + 1
+        if FAILS[user] >= 3:
+            return page("<p>Zła nazwa użytkownika lub hasło. Przekroczyłeś dopuszczalną ilość złych logowań! Prosimy odczekać 15 min przed "
+                        "następną próbą Nie zapominaj o tym że pole hasła rozpoznaje wielkość liter.</p>")
+        return page("<p>You have entered an invalid username or password.</p>")
+    threads = FORUM["threads"]
+    if req.path == "/search.php" and req.method == "POST":
+        query = req.form.get("query", "").lower()
+        if token == "guest" or req.form.get("securitytoken") != token:
+            return page("<p>Twoja sesja wygasła.</p>", 403)
+        if len(query) < 3:
+            return page("<p>Podane słowa są zbyt powszechne lub zbyt krótkie lub zbyt długie i zostały wyłączone z wyszukiwania.</p>")
+        found = [i for i, t in enumerate(threads) if query in (t["title"] + " ".join(t["posts"])).lower()]
+        if not found:
+            return page("<p>Przepraszamy - nie znaleziono pasujących wyników.</p>")
+        SHOWN[sid] = found
+        return page('<script>window.location = "https://p2m.me/search.php?searchid=%s";</script>' % sid[:12])
+    if req.path == "/search.php":
+        found, number = SHOWN.get(sid, []), int(req.query.get("page", 1))
+        items = "".join('<li class="threadbit"><a href="showthread.php?t=%d">%s</a></li>' % (i + 1, html.escape(threads[i]["title"]))
+                        for i in found[number * 2 - 2:number * 2])
+        return page('<p>Strona %d z %d, wyniki %d do %d z %d</p><div class="blockbody"><ol>%s</ol></div><div class="blockfootpad"></div>'
+                    % (number, (len(found) + 1) // 2, number * 2 - 1, min(number * 2, len(found)), len(found), items))
+    if req.path == "/showthread.php" and req.query.get("t", "").isdigit() and 0 < int(req.query["t"]) <= len(threads):
+        thread = threads[int(req.query["t"]) - 1]
+        trail = "".join("&lt;link&gt;&lt;title&gt;%s&lt;/title&gt;&lt;/link&gt;" % html.escape(t) for t in thread["trail"])
+        prefix = '<span class="prefix understate">[Download]</span>' if thread["prefix"] else ""
+        return page("<h1>%s %s</h1><div>%s</div>%s" % (prefix, html.escape(thread["title"]), trail,
+                                                       "".join("<div class='post'>%s</div>" % html.escape(p) for p in thread["posts"])))
+    return page('<form><input type="hidden" name="securitytoken" value="%s"></form>' % token)
+
+
 def admin(req):
     live = {}
     for user in SESSIONS.values():
@@ -208,6 +248,8 @@ def route(req):
         return wrzuc(req)
     if req.host == "www.myupload.dk":
         return myupload(req)
+    if req.host == "p2m.me":
+        return p2m(req)
     if req.host == "sites":
         return admin(req)
     return page("Unknown host " + req.host, 502)
@@ -250,6 +292,7 @@ def main():
         seed = json.load(f)
     ACCOUNTS.update(seed["accounts"])
     FILES.update(seed["files"])
+    FORUM.update(seed["forum"])
     for account in ACCOUNTS.values():
         for i, mail in enumerate(account["mails"]):
             mail["id"] = i + 1
