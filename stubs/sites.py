@@ -14,10 +14,10 @@ SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 
 
 class Request:
-    def __init__(self, handler, https):
+    def __init__(self, handler):
         url = urlsplit(handler.path)
         self.host = (url.hostname or handler.headers.get("Host", "")).split(":")[0]
-        self.https, self.method, self.path = https, handler.command, url.path
+        self.method, self.path = handler.command, url.path
         self.query = {k: v[0] for k, v in parse_qs(url.query).items()}
         body = handler.rfile.read(int(handler.headers.get("Content-Length", 0)))
         self.form = {k: v[0] for k, v in parse_qs(body.decode("utf-8", "replace"), keep_blank_values=True).items()}
@@ -72,28 +72,28 @@ def squirrel(req):
         return page("<p>You have been successfully signed out.</p>")
     mails = ACCOUNTS[user]["mails"]
     mail = next((m for m in mails if str(m["id"]) == (req.query.get("passed_id") or req.form.get("passed_id"))), None)
+    part = mail and mail.get("attachment")
     if name == "right_main.php" or name == "compose.php" and req.method == "POST":
         if req.method == "POST":
             if req.form.get("smtoken") != req.cookies["SQMSESSID"] or not mail:
                 return page("<p>This page appears to have been called incorrectly.</p>", 400)
-            deliver(user, req.form["send_to"], {"subject": req.form["subject"], "attachment": mail.get("attachment")})
+            sent = part and req.form.get("attachments") == json.dumps([part["name"]])
+            deliver(user, req.form["send_to"], {"subject": req.form["subject"], "attachment": part if sent else None})
         rows = "".join('<tr><td><input type="checkbox" name="msg[%d]" value="%d"></td><td>%s</td><td><a href="read_body.php?mailbox=INBOX&amp;passed_id=%d&amp;startMessage=1">%s</a>%s</td></tr>'
                        % (i, m["id"], html.escape(m["from"]), m["id"], html.escape(m["subject"]), "<small>+</small>" if m.get("attachment") else "")
                        for i, m in enumerate(mails))
         return page('<p>INBOX <a href="#">Toggle All</a> (%d total)</p><table>%s</table>' % (len(mails), rows))
-    if not mail:
-        return page("<p>Message not found</p>", 404)
+    if not part:
+        return page("<p>Message or attachment not found</p>", 404)
     if name == "read_body.php":
-        part = mail.get("attachment")
         links = '<a href="/squirrelmail/src/compose.php?passed_id=%d&amp;mailbox=INBOX&amp;startMessage=1&amp;smaction=forward">Forward</a>' % mail["id"]
-        if part:
-            links += '<b>Attachments:</b> %s <a href="download.php?absolute_dl=true&amp;passed_id=%d&amp;mailbox=INBOX&amp;ent_id=2">Download</a>' % (html.escape(part["name"]), mail["id"])
+        links += '<b>Attachments:</b> %s <a href="download.php?absolute_dl=true&amp;passed_id=%d&amp;mailbox=INBOX&amp;ent_id=2">Download</a>' % (html.escape(part["name"]), mail["id"])
         return page("<p>%s</p>%s" % (html.escape(mail["subject"]), links))
-    if name == "download.php" and mail.get("attachment"):
-        return 200, [("Content-Type", "application/octet-stream")], mail["attachment"]["text"].encode()
+    if name == "download.php":
+        return 200, [("Content-Type", "application/octet-stream")], part["text"].encode()
     if name == "compose.php":
         fields = dict(smtoken=req.cookies["SQMSESSID"], startMessage=1, session=1, passed_id=mail["id"], composesession=1,
-                      querystring="mailbox=INBOX&amp;startMessage=1", attachments=html.escape(json.dumps([mail["attachment"]["name"]])))
+                      querystring="mailbox=INBOX&amp;startMessage=1", attachments=html.escape(json.dumps([part["name"]])))
         return page("<form>%s</form>" % "".join('<input type="hidden" name="%s" value="%s">' % f for f in fields.items()))
     return page("Not found", 404)
 
@@ -267,7 +267,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         try:
             with LOCK:
-                status, headers, body = route(Request(self, isinstance(self.connection, ssl.SSLSocket)))
+                status, headers, body = route(Request(self))
         except Exception:
             traceback.print_exc()
             status, headers, body = page("Internal error", 500)
