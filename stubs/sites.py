@@ -9,7 +9,8 @@ Usage: sites.py --dir DIR [--seed FILE]; the port is written to DIR/port once it
 import argparse, hashlib, html, http.server, json, os, re, ssl, subprocess, threading, traceback, uuid
 from urllib.parse import parse_qs, urlsplit
 
-ACCOUNTS, SESSIONS, SIGNINS, SHOWN, FILES, LINKS, UPLOADS, FORUM, FAILS, LOCK = {}, {}, {}, {}, {}, {}, {}, {}, {}, threading.Lock()
+ACCOUNTS, SESSIONS, SIGNINS, SHOWN, FILES, PREPARED, LINKS, UPLOADS, FORUM, FAILS, SEARCHES = {}, {}, {}, {}, {}, {}, {}, {}, {}, {}, {}
+LOCK = threading.Lock()
 SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 
 
@@ -162,10 +163,10 @@ def wrzuc(req):
             return 200, [("Content-Type", "application/octet-stream")], FILES[LINKS.pop(token)]["text"].encode()
         return page("Not found", 404)
     if req.path == "/ajax/server/prepair" and req.form.get("plik") in FILES:
-        SESSIONS[sid] = "prepared:" + req.form["plik"]
+        PREPARED[sid] = req.form["plik"]
         return page('{"status":"ok"}', headers=cookie)
     if req.path == "/ajax/server/download_link":
-        if SESSIONS.get(sid) != "prepared:" + req.form.get("file", ""):
+        if PREPARED.get(sid) != req.form.get("file", ""):
             return page('{"error":"Plik nie jest przygotowany"}', headers=cookie)
         token = uuid.uuid4().hex
         LINKS[token] = req.form["file"]
@@ -213,10 +214,10 @@ def p2m(req):
         found = [i for i, t in enumerate(threads) if query in (t["title"] + " ".join(t["posts"])).lower()]
         if not found:
             return page("<p>Przepraszamy - nie znaleziono pasujących wyników.</p>")
-        SHOWN[sid] = found
+        SEARCHES[sid] = found
         return page('<script>window.location = "https://p2m.me/search.php?searchid=%s";</script>' % sid[:12])
     if req.path == "/search.php":
-        found, number = SHOWN.get(sid, []), int(req.query.get("page", 1))
+        found, number = SEARCHES.get(sid, []), int(req.query.get("page", 1))
         items = "".join('<li class="threadbit"><a href="showthread.php?t=%d">%s</a></li>' % (i + 1, html.escape(threads[i]["title"]))
                         for i in found[number * 2 - 2:number * 2])
         return page('<p>Strona %d z %d, wyniki %d do %d z %d</p><div class="blockbody"><ol>%s</ol></div><div class="blockfootpad"></div>'
