@@ -53,7 +53,7 @@ namespace ralrovan
             }
             if (args.Length < 4)
                 throw new ArgumentException(Usage);
-            if (client is HttpLinks)
+            if (client is HttpLinks links && links.IsHTTP)
                 client.Login(new Account { info = args[2] });
             else
                 client.Login(args[2], args[3]);
