@@ -85,13 +85,14 @@ public class MailTests
         int[] after = Sessions(login);
         Assert.True(after[0] > before[0]);
         Assert.Equal(0, after[1]);
+        Assert.Equal(0, after[2]);
     }
 
-    /// <summary>The stand-in's count of the account's sign-ins and of its live sessions.</summary>
+    /// <summary>The stand-in's count of the account's sign-ins, of its live sessions and of its sign-ins sent over plain http.</summary>
     public static int[] Sessions(string login)
     {
         string sessions = new WebClient().DownloadString("http://sites/sessions");
         string line = Tools.FindBetween("\n" + sessions, "\n" + login + "@", " ", "\n");
-        return (line == "" ? "0 0" : line).Split(' ').Select(int.Parse).ToArray();
+        return (line == "" ? "0 0 0" : line).Split(' ').Select(int.Parse).ToArray();
     }
 }

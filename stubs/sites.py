@@ -3,13 +3,13 @@
 p2y.org and mailhost.example, mail.bg with mini.mail.bg, wrzuc.to with its download hosts, myupload.dk, the p2m.me forum. An HTTP proxy on 127.0.0.1 that serves each site by its host name,
 https inside CONNECT tunnels with a certificate made at start and written where Mono trusts it
 (DIR/.mono/new-certs/Trust, for XDG_CONFIG_HOME=DIR). State lives in memory, seeded from sites.json
-or --seed FILE. http://sites/sessions lists each account's sign-ins and live sessions, http://sites/uploads
+or --seed FILE. http://sites/sessions lists each account's sign-ins, live sessions and sign-ins sent over plain http, http://sites/uploads
 the files uploaded to myupload.dk.
 Usage: sites.py --dir DIR [--seed FILE]; the port is written to DIR/port once it listens."""
 import argparse, hashlib, html, http.server, json, os, re, ssl, subprocess, threading, traceback, uuid
 from urllib.parse import parse_qs, urlsplit
 
-ACCOUNTS, SESSIONS, SIGNINS, SHOWN, FILES, PREPARED, LINKS, UPLOADS, FORUM, FAILS, SEARCHES = {}, {}, {}, {}, {}, {}, {}, {}, {}, {}, {}
+ACCOUNTS, SESSIONS, SIGNINS, PLAIN, SHOWN, FILES, PREPARED, LINKS, UPLOADS, FORUM, FAILS, SEARCHES = {}, {}, {}, {}, {}, {}, {}, {}, {}, {}, {}, {}
 LOCK = threading.Lock()
 SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 
@@ -17,6 +17,7 @@ SQUIRREL = ("s2.p2y.eu", "p2y.org", "mailhost.example")
 class Request:
     def __init__(self, handler):
         url = urlsplit(handler.path)
+        self.secure = isinstance(handler.connection, ssl.SSLSocket)
         self.host = (url.hostname or handler.headers.get("Host", "")).split(":")[0]
         self.method, self.path = handler.command, url.path
         self.query = {k: v[0] for k, v in parse_qs(url.query).items()}
@@ -41,10 +42,11 @@ def page(text, status=200, headers=()):
     return status, [("Content-Type", "text/html; charset=utf-8")] + list(headers), text.encode()
 
 
-def sign_in(user, cookie):
+def sign_in(req, user, cookie):
     sid = uuid.uuid4().hex
     SESSIONS[sid] = user
     SIGNINS[user] = SIGNINS.get(user, 0) + 1
+    PLAIN[user] = PLAIN.get(user, 0) + (not req.secure)
     return "Set-Cookie", cookie + "=" + sid + "; path=/"
 
 
@@ -65,7 +67,7 @@ def squirrel(req):
         account = ACCOUNTS.get(req.form.get("login_username"))
         if not account or account["password"] != req.form.get("secretkey"):
             return page("<p>Unknown user or password incorrect.</p>")
-        return page("<p>Signed in</p>", headers=[sign_in(req.form["login_username"], "SQMSESSID")])
+        return page("<p>Signed in</p>", headers=[sign_in(req, req.form["login_username"], "SQMSESSID")])
     if not user:
         return page("<p>You must be logged in to access this page.</p>", 403)
     if name == "signout.php":
@@ -108,7 +110,7 @@ def mailbg(req):
             if account.get("blocked"):
                 return page('<a href="/wuserpass/user/%s">Профилът е блокиран</a>' % address.split("@")[0])
             if account.get("password") == req.form.get("pass") and address.endswith("@mail.bg"):
-                return page("", 302, [sign_in(address, "mailbg"), ("Location", "/")])
+                return page("", 302, [sign_in(req, address, "mailbg"), ("Location", "/")])
         if req.path == "/auth/logout/":
             for sid in [sid for sid, u in SESSIONS.items() if u == user]:
                 del SESSIONS[sid]
@@ -121,7 +123,7 @@ def mailbg(req):
     if req.path == "/auth/login":
         account = ACCOUNTS.get(req.form.get("username"))
         if account and account["password"] == req.form.get("password"):
-            return page("", 302, [sign_in(req.form["username"], "minibg"), ("Location", "/mailbox/view/folder/inbox")])
+            return page("", 302, [sign_in(req, req.form["username"], "minibg"), ("Location", "/mailbox/view/folder/inbox")])
     if not user:
         return page('<form action="/auth/login" method="post"><input name="username"><input name="password"></form>')
     mails = ACCOUNTS[user]["mails"]
@@ -198,7 +200,7 @@ def p2m(req):
         user = req.form.get("vb_login_username")
         if FORUM["users"].get(user) is not None and hashlib.md5(FORUM["users"][user].encode()).hexdigest() == req.form.get("vb_login_md5password"):
             FAILS[user] = 0
-            return page("<p>Dziękujemy za zalogowanie się, %s.</p>" % html.escape(user), headers=[sign_in(user, "bbsessionhash")])
+            return page("<p>Dziękujemy za zalogowanie się, %s.</p>" % html.escape(user), headers=[sign_in(req, user, "bbsessionhash")])
         FAILS[user] = FAILS.get(user, 0) + 1
         if FAILS[user] >= 3:
             return page("<p>Zła nazwa użytkownika lub hasło. Przekroczyłeś dopuszczalną ilość złych logowań! Prosimy odczekać 15 min przed "
@@ -237,7 +239,7 @@ def admin(req):
         live[user] = live.get(user, 0) + 1
     if req.path == "/uploads":
         return page("".join("%s\t%s\n" % (name, data.decode("utf-8", "replace")) for name, data in UPLOADS.values()))
-    return page("".join("%s %d %d\n" % (u, n, live.get(u, 0)) for u, n in SIGNINS.items()))
+    return page("".join("%s %d %d %d\n" % (u, n, live.get(u, 0), PLAIN[u]) for u, n in SIGNINS.items()))
 
 
 def route(req):
@@ -298,7 +300,7 @@ def main():
         for i, mail in enumerate(account["mails"]):
             mail["id"] = i + 1
     cert, key = os.path.join(args.dir, "sites.pem"), os.path.join(args.dir, "sites.key")
-    names = ",".join("DNS:" + host for host in ("mail.bg", "mini.mail.bg", "p2m.me"))
+    names = ",".join("DNS:" + host for host in SQUIRREL + ("mail.bg", "mini.mail.bg", "p2m.me"))
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-subj", "/CN=sites",
                     "-addext", "subjectAltName=" + names, "-keyout", key, "-out", cert], check=True, capture_output=True)
     trust = os.path.join(args.dir, ".mono", "new-certs", "Trust")

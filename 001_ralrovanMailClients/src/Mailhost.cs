@@ -43,17 +43,17 @@ namespace ralrovan.MailClients
         public override void Login(string strLogin, string strPassword)
         {
             httpClient = new HttpClient();
-            strPage = httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/login.php");
+            strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/login.php");
 			
             if (strPage == "")
                 throw new Exception(ExceptionClass.strSerwerNotResponse);
             gLogin = UE(strLogin);
             string postdata = "login_username=" + UE(strLogin) + "@s2.p2y.eu&secretkey=" + UE(strPassword) + "&js_autodetect_results=1&just_logged_in=1";
-            strPage = httpClient.POSTResponse("http://s2.p2y.eu/squirrelmail/src/redirect.php", postdata);
+            strPage = httpClient.POSTResponse("https://s2.p2y.eu/squirrelmail/src/redirect.php", postdata);
             if (strPage.Contains("Unknown user or password incorrect"))
                 throw new Exception(ExceptionClass.strBadUserNameOrPassword);
 
-            strPage = httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/right_main.php");
+            strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/right_main.php");
             iloscINBOX = Tools.FindBetween(strPage, "Toggle All", "(", " total");
         }
 
@@ -61,7 +61,7 @@ namespace ralrovan.MailClients
         {
             if (httpClient != null)
             {
-                httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/signout.php");
+                httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/signout.php");
                 httpClient.Clean();
                 httpClient = null;
             }
@@ -73,15 +73,15 @@ namespace ralrovan.MailClients
         }
         public override HttpWebResponse GetAttachment(MailHeader mh, int start)
         {
-            strPage = httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/" + mh.strLink);
-            string link = "http://s2.p2y.eu/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
+            strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/" + mh.strLink);
+            string link = "https://s2.p2y.eu/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
             return httpClient.StreamResponse2(link, start);
         }
         public override MailHeader[] GetMails(byte[] crc32, int segments, string HashCodeClear)
         {
             MailHeader mh = new MailHeader();
             List<MailHeader> list = new List<MailHeader>();
-            strPage = httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
+            strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
             String[] tab = strPage.Split(new string[] { "\"checkbox\" name" }, StringSplitOptions.RemoveEmptyEntries);
             for (int j = 1; j < tab.Length; j++)
             {
@@ -104,8 +104,8 @@ namespace ralrovan.MailClients
             foreach (String s in to)
                 strTo += s + ", ";
             strTo = strTo.Remove(strTo.Length - 2);
-            strPage = httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/" + mh.strLink);
-            strPage = httpClient.GETResponse("http://s2.p2y.eu/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
+            strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/" + mh.strLink);
+            strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
             
             String strB = "smtoken=" +
                 Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") +
@@ -113,7 +113,7 @@ namespace ralrovan.MailClients
                 "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") +
                 "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") +
                 "&send_to=" + strTo +
-                "&send_to_cc=&send_to_bcc=&subject=" + mh.strSubject +
+                "&send_to_cc=&send_to_bcc=&subject=" + UE(mh.strSubject) +
                 "&mailprio=3&body=" + Tools.Rand(6) +
                 "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin +
                 "@s2.p2y.eu&smaction=forward&mailbox=INBOX&composesession=" +
@@ -123,7 +123,7 @@ namespace ralrovan.MailClients
                 "&attachments=" +
                 Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
 
-            strPage = httpClient.POSTResponse("http://s2.p2y.eu/squirrelmail/src/compose.php", strB);
+            strPage = httpClient.POSTResponse("https://s2.p2y.eu/squirrelmail/src/compose.php", strB);
             if (!strPage.Contains("Toggle All"))
                 throw new Exception("Błąd wysyłania");
 

@@ -45,7 +45,7 @@ namespace ralrovan.MailClients
         public override void Login(string strLogin, string strPassword)
         {
             httpClient = new HttpClient();
-            strPage = httpClient.GETResponse("http://p2y.org/squirrelmail/src/login.php");
+            strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/login.php");
 
             if (strPage == "")
             {
@@ -55,14 +55,14 @@ namespace ralrovan.MailClients
             gLogin = UE(strLogin);
 
             string strPost = "login_username=" + UE(strLogin) + "@p2y.org&secretkey=" + UE(strPassword) + "&js_autodetect_results=1&just_logged_in=1";
-            strPage = httpClient.POSTResponse("http://p2y.org/squirrelmail/src/redirect.php", strPost);
+            strPage = httpClient.POSTResponse("https://p2y.org/squirrelmail/src/redirect.php", strPost);
 
             if (strPage.Contains("Unknown user or password incorrect"))
             {
                 throw new Exception(ExceptionClass.strBadUserNameOrPassword);
             }
 
-            strPage = httpClient.GETResponse("http://p2y.org/squirrelmail/src/right_main.php");
+            strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/right_main.php");
             iloscINBOX = Tools.FindBetween(strPage, "Toggle All", "(", " total");
         }
 
@@ -70,7 +70,7 @@ namespace ralrovan.MailClients
         {
             if (httpClient != null)
             {
-               httpClient.GETResponse("http://p2y.org/squirrelmail/src/signout.php");
+               httpClient.GETResponse("https://p2y.org/squirrelmail/src/signout.php");
                httpClient.Clean();
                httpClient = null;
             }
@@ -83,10 +83,10 @@ namespace ralrovan.MailClients
 
         public override HttpWebResponse GetAttachment(MailHeader mh, int start)
         {
-            strPage = httpClient.GETResponse("http://p2y.org/squirrelmail/src/" + mh.strLink);
+            strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/" + mh.strLink);
 
 
-            string link = "http://p2y.org/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
+            string link = "https://p2y.org/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
 
             return httpClient.StreamResponse2(link, start);
         }
@@ -95,7 +95,7 @@ namespace ralrovan.MailClients
         {
             MailHeader mh = new MailHeader();
             List<MailHeader> mhList = new List<MailHeader>();
-            strPage = httpClient.GETResponse("http://p2y.org/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
+            strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
             string[] mails = strPage.Split(new string[]{@"""checkbox"" name"}, StringSplitOptions.RemoveEmptyEntries);
             
             for (int i = 1; i < mails.Length; i++)
@@ -123,11 +123,11 @@ namespace ralrovan.MailClients
             }
             recipients = recipients.Remove(recipients.Length - 2);
 
-            strPage = httpClient.GETResponse("http://p2y.org/squirrelmail/src/" + mh.strLink);
-            strPage = httpClient.GETResponse("http://p2y.org/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
+            strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/" + mh.strLink);
+            strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
             {
-                string strPost = "smtoken=" + Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") + "&startMessage=" + Tools.FindBetween(strPage, "startMessage\" value=\"", "\"") + "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") + "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") + "&send_to=" + recipients + "&send_to_cc=&send_to_bcc=&subject=" + mh.strSubject + "&mailprio=3&body=" + Tools.Rand(6) + "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin + "@p2y.org&smaction=forward&mailbox=INBOX&composesession=" + Tools.FindBetween(strPage, "composesession\" value=\"", "\"") + "&querystring=" + Tools.FindBetween(strPage, "querystring\" value=\"", "\"").Replace("&amp;", "&") + "&attachments=" + Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
-                strPage = httpClient.POSTResponse("http://p2y.org/squirrelmail/src/compose.php", strPost);
+                string strPost = "smtoken=" + Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") + "&startMessage=" + Tools.FindBetween(strPage, "startMessage\" value=\"", "\"") + "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") + "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") + "&send_to=" + recipients + "&send_to_cc=&send_to_bcc=&subject=" + UE(mh.strSubject) + "&mailprio=3&body=" + Tools.Rand(6) + "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin + "@p2y.org&smaction=forward&mailbox=INBOX&composesession=" + Tools.FindBetween(strPage, "composesession\" value=\"", "\"") + "&querystring=" + Tools.FindBetween(strPage, "querystring\" value=\"", "\"").Replace("&amp;", "&") + "&attachments=" + Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
+                strPage = httpClient.POSTResponse("https://p2y.org/squirrelmail/src/compose.php", strPost);
                 if (!strPage.Contains("Toggle All"))
                 {
                     throw new Exception("Błąd wysyłania");

@@ -43,23 +43,23 @@ namespace ralrovan.MailClients
         public override void Login(String strLogin, String strPassword)
         {
             httpClient = new HttpClient();
-            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/login.php");
+            strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/login.php");
             if (strPage == "") throw new Exception(ExceptionClass.strSerwerNotResponse);
             gLogin = UE(strLogin);
             String post = "login_username=" + UE(strLogin) + "@mailhost.example&secretkey=" + UE(strPassword) + "&js_autodetect_results=1&just_logged_in=1";
-            strPage = httpClient.POSTResponse("http://mailhost.example/squirrelmail/src/redirect.php", post);
+            strPage = httpClient.POSTResponse("https://mailhost.example/squirrelmail/src/redirect.php", post);
             if (strPage.Contains("Unknown user or password incorrect"))
             {
                 throw new Exception(ExceptionClass.strBadUserNameOrPassword);
             }
-            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/right_main.php");
+            strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/right_main.php");
             iloscINBOX = Tools.FindBetween(strPage, "Toggle All", "(", " total");
         }
         public override void Logout()
         {
             if (httpClient != null)
             {
-                httpClient.GETResponse("http://mailhost.example/squirrelmail/src/signout.php");
+                httpClient.GETResponse("https://mailhost.example/squirrelmail/src/signout.php");
                 httpClient.Clean();
                 httpClient = null;
             }
@@ -70,15 +70,15 @@ namespace ralrovan.MailClients
         }
         public override HttpWebResponse GetAttachment(MailHeader mh, int start)
         {
-            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/" + mh.strLink);
-            String url = "http://mailhost.example/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
+            strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/" + mh.strLink);
+            String url = "https://mailhost.example/squirrelmail/src/download.php?absolute_dl=true" + HttpUtility.HtmlDecode(Tools.FindBetween(strPage, "Attachments", "download.php?absolute_dl=true", "\""));
             return httpClient.StreamResponse2(url, start);
         }
         public override MailHeader[] GetMails(byte[] crc32, int segments,string HashCodeClear)
         {
             MailHeader mh = new MailHeader();
             List<MailHeader> temp = new List<MailHeader>();
-            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
+            strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
             String[] mails = strPage.Split(new String[] { "\"checkbox\" name" }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 1; i < mails.Length; i++)
             {
@@ -98,20 +98,20 @@ namespace ralrovan.MailClients
             String strTo = "";
             foreach (String s in to) strTo += s + ", ";
             strTo = strTo.Remove(strTo.Length - 2);
-            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/" + mh.strLink);
-            strPage = httpClient.GETResponse("http://mailhost.example/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
+            strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/" + mh.strLink);
+            strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
             String post = "smtoken=" + Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") +
                           "&startMessage=" + Tools.FindBetween(strPage, "startMessage\" value=\"", "\"") +
                           "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") +
                           "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") +
                           "&send_to=" + strTo +
-                          "&send_to_cc=&send_to_bcc=&subject=" + mh.strSubject + "&mailprio=3" +
+                          "&send_to_cc=&send_to_bcc=&subject=" + UE(mh.strSubject) + "&mailprio=3" +
                           "&body=" + Tools.Rand(6) +
                           "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin + "@mailhost.example" +
                                      "&smaction=forward&mailbox=INBOX&composesession=" + Tools.FindBetween(strPage, "composesession\" value=\"", "\"") +
                                      "&querystring=" + Tools.FindBetween(strPage, "querystring\" value=\"", "\"").Replace("&amp;", "&") +
                                      "&attachments=" + Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
-            strPage = httpClient.POSTResponse("http://mailhost.example/squirrelmail/src/compose.php", post);
+            strPage = httpClient.POSTResponse("https://mailhost.example/squirrelmail/src/compose.php", post);
             if (!strPage.Contains("Toggle All")) throw new Exception("Błąd wysyłania");
 
         }
