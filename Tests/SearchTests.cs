@@ -16,6 +16,7 @@ public class SearchTests
             "<<MATRIX-1999-ABC>>\thttps://p2m.me/showthread.php?t=1\tFilmy > Akcja",
             "Ralrovan://|matrix2.avi|9f8e7d|/\thttps://p2m.me/showthread.php?t=3\tFilmy > Akcja",
         }, result.Item2.Split('\n').Where(line => line.Contains("\t")));
+        Assert.Contains("<<SHREK-2001>>\thttps://p2m.me/showthread.php?t=4\tFilmy > Animacje", StartTests.Start("ralrovanSearch.dll", "search", "Ania+Kuba", "hasło2", "Shrek").Item2);
     }
 
     [Fact]

@@ -223,10 +223,10 @@ def p2m(req):
         items = "".join('<li class="threadbit"><a href="showthread.php?t=%d">%s</a></li>' % (i + 1, html.escape(threads[i]["title"]))
                         for i in found[number * 2 - 2:number * 2])
         return page('<p>Strona %d z %d, wyniki %d do %d z %d</p><div class="blockbody"><ol>%s</ol></div><div class="blockfootpad"></div>'
-                    % (number, (len(found) + 1) // 2, number * 2 - 1, min(number * 2, len(found)), len(found), items))
+                    % (number, (len(found) + 1) // 2, number * 2 - 1, min(number * 2, len(found)), len(found), items), headers=[("Set-Cookie", "bblastactivity=0; path=/")])
     if req.path == "/showthread.php" and req.query.get("t", "").isdigit() and 0 < int(req.query["t"]) <= len(threads):
         thread = threads[int(req.query["t"]) - 1]
-        trail = "".join("&lt;link&gt;&lt;title&gt;%s&lt;/title&gt;&lt;/link&gt;" % html.escape(t) for t in thread["trail"])
+        trail = "".join("<link><title>%s</title></link>" % html.escape(t) for t in thread["trail"])
         prefix = '<span class="prefix understate">[Download]</span>' if thread["prefix"] else ""
         return page("<h1>%s %s</h1><div>%s</div>%s" % (prefix, html.escape(thread["title"]), trail,
                                                        "".join("<div class='post'>%s</div>" % html.escape(p) for p in thread["posts"])))

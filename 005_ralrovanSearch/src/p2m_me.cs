@@ -97,7 +97,7 @@ namespace ralrovan.Search
             // The security token is scraped from the home page fetched just before. The plain
             // password field is left empty and only MD5 hashes of the password are sent, raw and
             // entity-encoded.
-            string strona = h.POSTResponse("https://p2m.me/login.php?do=login", "vb_login_username=" + login + "&vb_login_password=&vb_login_password_hint=Has%B3o&s=&securitytoken=" + ralrovan.Tools.FindBetween(uwaga, "securitytoken\"", "\"", "\"") + "&do=login&vb_login_md5password=" + ralrovan.Tools.MD5(pass) + "&vb_login_md5password_utf=" + ralrovan.Tools.MD5(ralrovan.Tools.StrToEnt(pass)));
+            string strona = h.POSTResponse("https://p2m.me/login.php?do=login", "vb_login_username=" + ralrovan.Tools.UrlEncode(login) + "&vb_login_password=&vb_login_password_hint=Has%B3o&s=&securitytoken=" + ralrovan.Tools.FindBetween(uwaga, "securitytoken\"", "\"", "\"") + "&do=login&vb_login_md5password=" + ralrovan.Tools.MD5(pass) + "&vb_login_md5password_utf=" + ralrovan.Tools.MD5(ralrovan.Tools.StrToEnt(pass)));
 			OnSearchProgress(new SearchProgressEventArgs(10));
 			// The specific error pages are checked first; anything else without the success text
 			// counts as a generic login failure.
@@ -120,7 +120,7 @@ namespace ralrovan.Search
 			string link1 = Tools.FindBetween(strona, "window.location = \"", "\"");
 			
 			strona = h.GETResponse(link1);
-			foreach(System.Net.Cookie nc in h.myResponse.Cookies) h.cookies.Add(new System.Net.Cookie(nc.Name, nc.Value,"/",""));
+			foreach(System.Net.Cookie nc in h.myResponse.Cookies) h.cookies.Add(new System.Net.Cookie(nc.Name, nc.Value,"/","p2m.me"));
 			string link;
 			int strony,wpisy;
 			OnSearchProgress(new SearchProgressEventArgs(30));
@@ -166,7 +166,8 @@ namespace ralrovan.Search
 						ralrovan.Logger.Add("2");
 						// Tags are stripped before the entities are unescaped. Unescaping first
 						// would turn codes written as &lt;&lt;...&gt;&gt; into tags and delete
-						// them.
+						// them. The trail is read from the page as served, while its tags are there.
+						string zrodlo = strona;
 						strona = Regex.Replace(strona, "<(.|\\n)*?>", string.Empty);
 						strona = strona.Replace("&lt;", "<");
 						strona = strona.Replace("&gt;", ">");
@@ -183,7 +184,7 @@ namespace ralrovan.Search
 						{
 							ralrovan.Logger.Add("4");
 							string pm = matches[jj].Groups[0].Value;
-							string[] breadcrumbs = strona.Split(new string[] { "<link" }, StringSplitOptions.RemoveEmptyEntries);
+							string[] breadcrumbs = zrodlo.Split(new string[] { "<link" }, StringSplitOptions.RemoveEmptyEntries);
 							string sciezka = "";
 							// Element 0 comes before the first "<link" and is skipped. Each title
 							// found is joined with " > " to form the trail.
