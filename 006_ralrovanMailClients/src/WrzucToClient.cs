@@ -284,18 +284,17 @@ namespace ralrovan.MailClients
             catch
             {
             }
-            // The final response URI becomes the referer for the next request made through
-            // httpClient.
-            httpClient.referer = httpClient.myResponse.ResponseUri.OriginalString;
+            // The final response URI of a successful POST becomes the referer for the next request
+            // made through httpClient.
+            if (start == 0) httpClient.referer = httpClient.myResponse.ResponseUri.OriginalString;
             if (httpClient.myResponse != null)
             {
                 httpClient.myResponse.Close();
             }
-            // After three failures the caller receives the last exception message instead of a
-            // response body, so callers cannot tell the two apart by type.
+            // After three failures the last exception message is thrown to the caller.
             if (start >= 3)
             {
-                return strError;
+                throw new Exception(strError);
             }
             return sendResult;
         }

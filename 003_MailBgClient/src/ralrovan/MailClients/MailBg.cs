@@ -151,8 +151,8 @@ namespace ralrovan.MailClients
             strPage = httpClient.GETResponse("http://mini.mail.bg/message/forward" + fwdlink);
 
             // The attachment key and value and the reuid are copied from the forward page, the
-            // body is Tools.Rand(6), and only spaces in the subject are turned into '+'.
-            string POST = "to=" + emails + "&cc=&bcc=&subject=" + mh.strSubject.Replace(" ", "+") + "&attachments%5B" +
+            // body is Tools.Rand(6), and the subject is url-encoded.
+            string POST = "to=" + emails + "&cc=&bcc=&subject=" + UE(mh.strSubject) + "&attachments%5B" +
                 Tools.FindBetween(strPage, "attachments[", "]") + "%5D=" + Tools.FindBetween(strPage, "attachments[", "value=\"", "\"") +
                 "&message=" + Tools.Rand(6).Replace(" ", "+") + "&reuid=" +
                 Tools.GetValueAfter(strPage, "reuid") + "&inreplyto=&folder=";
