@@ -41,7 +41,7 @@ namespace ralrovan.MailClients
         }
  
         // -------------- Nie zmieniając nazw tych funkcji, można je przydzielić do nowych szablonów:
-        public override MailHeader[] GetMails(byte[] crc32, int segments, string HachCodeClear)
+        public override MailHeader[] GetMails(byte[] crc32, int segments, string HashCodeClear)
         {
             List<MailHeader> headery = new List<MailHeader>();
 
@@ -76,16 +76,16 @@ namespace ralrovan.MailClients
             strPage = httpClient.GETResponse(mh.strLink);
             // The prepare request needs a field name and value taken from the page. The name is
             // read after the prepare path and the value from the quoted string that follows it.
-            string wait_time_page = Tools.FindBetween(strPage, "ajax/server/prepair", "{ ", ":");
-            string wait_time_page_value = Tools.FindBetween(strPage, "ajax/server/prepair\"", "\"", "\"");
+            string prepare_field = Tools.FindBetween(strPage, "ajax/server/prepair", "{ ", ":");
+            string prepare_value = Tools.FindBetween(strPage, "ajax/server/prepair\"", "\"", "\"");
             // The file identifier is the part of the canonical URL between the host and the first
             // dot after it.
-            string wait_time_page_value_clear = Tools.FindBetween(strPage, "canonical", "wrzuc.to/", ".");
-            string wait_time_wait_time = Tools.FindBetween(strPage, "$.post(\"", "\"");
+            string file_id = Tools.FindBetween(strPage, "canonical", "wrzuc.to/", ".");
+            string prepare_path = Tools.FindBetween(strPage, "$.post(\"", "\"");
             // The prepare POST must come before the download-link POST, because the second request
             // uses the session and referer left by the first.
-            strPage = myPOSTResponse("http://www.wrzuc.to" + wait_time_wait_time, wait_time_page + "=" + wait_time_page_value);
-            strPage = myPOSTResponse("http://www.wrzuc.to/ajax/server/download_link", "file=" + wait_time_page_value_clear);
+            strPage = myPOSTResponse("http://www.wrzuc.to" + prepare_path, prepare_field + "=" + prepare_value);
+            strPage = myPOSTResponse("http://www.wrzuc.to/ajax/server/download_link", "file=" + file_id);
             // The server id becomes the subdomain of the final download host, and download_link is
             // its path under /pobierz/.
             string serwer = Tools.FindBetween(strPage, "server_id\":\"", "\"");
@@ -128,7 +128,7 @@ namespace ralrovan.MailClients
             }
         }
 
-        long GFS(string url)
+        long GetFileSize(string url)
         {
             // ServicePointManager.Expect100Continue is process-wide, so this also affects every
             // other request made in the process.
@@ -149,7 +149,7 @@ namespace ralrovan.MailClients
                 httpClient.myRequest.Headers.Add("Accept-Language", "pl,en-us;q=0.7,en;q=0.3");
                 httpClient.myRequest.Headers.Add("Accept-Charset", "ISO-8859-2,utf-8;q=0.7,*;q=0.7");
                 httpClient.myRequest.Headers.Add("Accept-Encoding", "gzip,deflate");
-                httpClient.myRequest.Credentials = (ICredentials)httpClient.credentials;
+                httpClient.myRequest.Credentials = httpClient.credentials;
                 httpClient.myRequest.MaximumResponseHeadersLength = 10240;
                 // A fresh connection group per request keeps this request off pooled keep-alive
                 // connections.
@@ -224,9 +224,9 @@ namespace ralrovan.MailClients
             // headers.
             if (httpClient.AddRequest != null)
             {
-                foreach (string Add in httpClient.AddRequest)
+                foreach (string header in httpClient.AddRequest)
                 {
-                    httpClient.myRequest.Headers.Add(Add);
+                    httpClient.myRequest.Headers.Add(header);
                 }
             }
             httpClient.myRequest.CookieContainer = httpClient.cookies;
@@ -244,7 +244,7 @@ namespace ralrovan.MailClients
             httpClient.myRequest.Headers.Add("X-Requested-With", "XMLHttpRequest");
             httpClient.myRequest.ConnectionGroupName = Guid.NewGuid().ToString();
             httpClient.myRequest.MaximumAutomaticRedirections = 50;
-            httpClient.myRequest.Credentials = (ICredentials)httpClient.credentials;
+            httpClient.myRequest.Credentials = httpClient.credentials;
             httpClient.myRequest.MaximumResponseHeadersLength = 10240;
             
             // The body is encoded as ASCII, so ContentLength equals the character count of
@@ -254,24 +254,24 @@ namespace ralrovan.MailClients
             Stream postStream = httpClient.myRequest.GetRequestStream();
             postStream.Write(postDataBytes, 0, postDataBytes.Length);
             postStream.Close();
-            // start counts failed GetResponse attempts. A success resets it to 0 and ends the
+            // failures counts failed GetResponse attempts. A success resets it to 0 and ends the
             // loop, and the loop stops after the third failure.
-            int start = 0;
+            int failures = 0;
             do
             {
                 try
                 {
                     httpClient.myResponse = (HttpWebResponse)httpClient.myRequest.GetResponse();
                     sendResult = httpClient.GetStringFromResponse();
-                    start = 0;
+                    failures = 0;
                 }
                 catch (Exception ex)
                 {
                     strError = ex.Message;
-                    start++;
+                    failures++;
                 }
             }
-            while (start != 0 && start <= 2);
+            while (failures != 0 && failures <= 2);
             try
             {
                 // Cookies are collected into cookieList. Any exception here, such as a null
@@ -286,13 +286,13 @@ namespace ralrovan.MailClients
             }
             // The final response URI of a successful POST becomes the referer for the next request
             // made through httpClient.
-            if (start == 0) httpClient.referer = httpClient.myResponse.ResponseUri.OriginalString;
+            if (failures == 0) httpClient.referer = httpClient.myResponse.ResponseUri.OriginalString;
             if (httpClient.myResponse != null)
             {
                 httpClient.myResponse.Close();
             }
             // After three failures the last exception message is thrown to the caller.
-            if (start >= 3)
+            if (failures >= 3)
             {
                 throw new Exception(strError);
             }
