@@ -93,11 +93,11 @@ namespace ralrovan.Search
 		public void Search(string query, string login, string pass)
 		{
 			ralrovan.HttpClient h = new HttpClient();
-			string uwaga = h.GETResponse("https://p2m.me/");
+			string home = h.GETResponse("https://p2m.me/");
             // The security token is scraped from the home page fetched just before. The plain
             // password field is left empty and only MD5 hashes of the password are sent, raw and
             // entity-encoded.
-            string strona = h.POSTResponse("https://p2m.me/login.php?do=login", "vb_login_username=" + ralrovan.Tools.UrlEncode(login) + "&vb_login_password=&vb_login_password_hint=Has%B3o&s=&securitytoken=" + ralrovan.Tools.FindBetween(uwaga, "securitytoken\"", "\"", "\"") + "&do=login&vb_login_md5password=" + ralrovan.Tools.MD5(pass) + "&vb_login_md5password_utf=" + ralrovan.Tools.MD5(ralrovan.Tools.StrToEnt(pass)));
+            string strona = h.POSTResponse("https://p2m.me/login.php?do=login", "vb_login_username=" + ralrovan.Tools.UrlEncode(login) + "&vb_login_password=&vb_login_password_hint=Has%B3o&s=&securitytoken=" + ralrovan.Tools.FindBetween(home, "securitytoken\"", "\"", "\"") + "&do=login&vb_login_md5password=" + ralrovan.Tools.MD5(pass) + "&vb_login_md5password_utf=" + ralrovan.Tools.MD5(ralrovan.Tools.StrToEnt(pass)));
 			OnSearchProgress(new SearchProgressEventArgs(10));
 			// The specific error pages are checked first; anything else without the success text
 			// counts as a generic login failure.
@@ -108,8 +108,8 @@ namespace ralrovan.Search
 			
 			// The home page is fetched again because the token changes once the session is logged
 			// in.
-			uwaga = h.GETResponse("https://p2m.me/");
-			strona = h.POSTResponse("https://p2m.me/search.php?do=process","securitytoken=" + ralrovan.Tools.FindBetween(uwaga, "securitytoken\"", "\"", "\"") + "&do=process&query=" + ralrovan.Tools.UrlEncode(query) + "&submit.x=0&submit.y=0");
+			home = h.GETResponse("https://p2m.me/");
+			strona = h.POSTResponse("https://p2m.me/search.php?do=process","securitytoken=" + ralrovan.Tools.FindBetween(home, "securitytoken\"", "\"", "\"") + "&do=process&query=" + ralrovan.Tools.UrlEncode(query) + "&submit.x=0&submit.y=0");
 			
 			OnSearchProgress(new SearchProgressEventArgs(20));
 			if (strona.Contains("nie znaleziono")) throw new Exception(Lang.GetValue("Search", "NothingFound"));
@@ -117,38 +117,38 @@ namespace ralrovan.Search
 			
 			// The results page is reached through a script redirect, so its URL is read from the
 			// returned markup.
-			string link1 = Tools.FindBetween(strona, "window.location = \"", "\"");
+			string resultsLink = Tools.FindBetween(strona, "window.location = \"", "\"");
 			
-			strona = h.GETResponse(link1);
+			strona = h.GETResponse(resultsLink);
 			foreach(System.Net.Cookie nc in h.myResponse.Cookies) h.cookies.Add(new System.Net.Cookie(nc.Name, nc.Value,"/","p2m.me"));
 			string link;
 			int strony,wpisy;
 			OnSearchProgress(new SearchProgressEventArgs(30));
 			
 			MatchCollection matches = Regex.Matches(strona, "-(\\d+)\\.html\\?highlight=", RegexOptions.IgnoreCase);
-			MatchCollection m3 = Regex.Matches(strona, "Strona (\\d+) z (\\d+)", RegexOptions.IgnoreCase);
+			MatchCollection pageMatches = Regex.Matches(strona, "Strona (\\d+) z (\\d+)", RegexOptions.IgnoreCase);
 			// The total page count comes from the "Strona X z Y" label. If it is missing, the
 			// results fit on one page.
 			try {
-				strony = Convert.ToInt32(m3[0].Groups[2].Value);
+				strony = Convert.ToInt32(pageMatches[0].Groups[2].Value);
 			} catch {
 				strony = 1;
 			}
 			
-			MatchCollection m4 = Regex.Matches(strona, "wyniki (\\d+) do (\\d+) z (\\d+)", RegexOptions.IgnoreCase);
+			MatchCollection countMatches = Regex.Matches(strona, "wyniki (\\d+) do (\\d+) z (\\d+)", RegexOptions.IgnoreCase);
 			int wsk = 0;
 			
 			try {
 				// When the result count is missing, it stays 0 and progress holds at 30.
-				wpisy = Convert.ToInt32(m4[0].Groups[3].Value);
+				wpisy = Convert.ToInt32(countMatches[0].Groups[3].Value);
 			} catch {
 				wpisy = 0;
 			}
 			
 			link="";
 			for (ushort i=1;i<=strony;i++) {
-				// Page 1 is already loaded from link1, so only later pages are fetched.
-				if (i>1) strona = h.GETResponse(link1+"&pp=&page="+i);
+				// Page 1 is already loaded from resultsLink, so only later pages are fetched.
+				if (i>1) strona = h.GETResponse(resultsLink+"&pp=&page="+i);
 				string wyd = Tools.FindBetween(strona, "blockbody", "blockfootpad");
 				string[] pos = wyd.Split(new string[] { "<li class=" }, StringSplitOptions.RemoveEmptyEntries);
 				ralrovan.Logger.Add(pos.Length+"");
