@@ -110,8 +110,8 @@ namespace ralrovan.MailClients
         }
         public override MailHeader[] GetMails(Byte[] crc32, int segments, string HashCodeClear)
         {
-            MailHeader mh = new MailHeader();
-            List<MailHeader> LM = new List<MailHeader>();
+            MailHeader mh;
+            List<MailHeader> list = new List<MailHeader>();
 
             // While the page shows "..<", more messages are requested and the view reloaded.
             while (strPage.Contains("..<"))
@@ -121,18 +121,18 @@ namespace ralrovan.MailClients
             }
 
             // Segment 0 is the markup before the first item, so the loop starts at 1.
-            string[] splitter = strPage.Split(new string[] { "<li" }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 1; i < splitter.Length; i++)
+            string[] items = strPage.Split(new string[] { "<li" }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 1; i < items.Length; i++)
             {
                 mh = new MailHeader();
 
-                mh.strLink = Tools.FindBetween(splitter[i], "mail_texts\" href=\"", "\"");
-                mh.strSubject = Tools.FindBetween(splitter[i], "mail_subject\">", "<");
+                mh.strLink = Tools.FindBetween(items[i], "mail_texts\" href=\"", "\"");
+                mh.strSubject = Tools.FindBetween(items[i], "mail_subject\">", "<");
 
-                LM.Add(mh);
+                list.Add(mh);
             }
 
-            return Tools.FilterMails(LM, crc32, segments, HashCodeClear);
+            return Tools.FilterMails(list, crc32, segments, HashCodeClear);
         }
 
         public override void Forward(string[] to, MailHeader mh)

@@ -76,22 +76,21 @@ namespace ralrovan.MailClients
         }
         public override MailHeader[] GetMails(byte[] crc32, int segments,string HashCodeClear)
         {
-            MailHeader mh = new MailHeader();
-            List<MailHeader> temp = new List<MailHeader>();
+            MailHeader mh;
+            List<MailHeader> list = new List<MailHeader>();
             strPage = httpClient.GETResponse("https://mailhost.example/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
             String[] mails = strPage.Split(new String[] { "\"checkbox\" name" }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 1; i < mails.Length; i++)
             {
-                mh = new MailHeader();
                 if (mails[i].Contains("<small>+</small>"))
                 {
                     mh = new MailHeader();
                     mh.strLink = Tools.FindBetween(mails[i], "href=\"", "\"").Replace("&amp;", "&");
                     mh.strSubject = HttpUtility.HtmlDecode(Tools.FindBetween(mails[i], "href=\"", ">", "<"));
-                    temp.Add(mh);
+                    list.Add(mh);
                 }
             }
-            return Tools.FilterMails(temp, crc32, segments, HashCodeClear);
+            return Tools.FilterMails(list, crc32, segments, HashCodeClear);
         }
         public override void Forward(String[] to, MailHeader mh)
         {

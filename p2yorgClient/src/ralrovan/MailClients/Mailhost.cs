@@ -93,15 +93,13 @@ namespace ralrovan.MailClients
 
         public override MailHeader[] GetMails(byte[] crc32, int segments, string HashCodeClear)
         {
-            MailHeader mh = new MailHeader();
+            MailHeader mh;
             List<MailHeader> mhList = new List<MailHeader>();
             strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
             string[] mails = strPage.Split(new string[]{@"""checkbox"" name"}, StringSplitOptions.RemoveEmptyEntries);
             
             for (int i = 1; i < mails.Length; i++)
             {
-                mh = new MailHeader();
-
                 if (mails[i].Contains("<small>+</small>"))
                 {
                     mh = new MailHeader();
@@ -125,13 +123,11 @@ namespace ralrovan.MailClients
 
             strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/" + mh.strLink);
             strPage = httpClient.GETResponse("https://p2y.org/squirrelmail/src/compose.php?passed_id=" + Tools.FindBetween(strPage, "quirrelmail/src/compose.php?passed_id=", "\"").Replace("&amp;", "&"));
+            string strPost = "smtoken=" + Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") + "&startMessage=" + Tools.FindBetween(strPage, "startMessage\" value=\"", "\"") + "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") + "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") + "&send_to=" + recipients + "&send_to_cc=&send_to_bcc=&subject=" + UE(mh.strSubject) + "&mailprio=3&body=" + Tools.Rand(6) + "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin + "@p2y.org&smaction=forward&mailbox=INBOX&composesession=" + Tools.FindBetween(strPage, "composesession\" value=\"", "\"") + "&querystring=" + Tools.FindBetween(strPage, "querystring\" value=\"", "\"").Replace("&amp;", "&") + "&attachments=" + Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
+            strPage = httpClient.POSTResponse("https://p2y.org/squirrelmail/src/compose.php", strPost);
+            if (!strPage.Contains("Toggle All"))
             {
-                string strPost = "smtoken=" + Tools.FindBetween(strPage, "smtoken\" value=\"", "\"") + "&startMessage=" + Tools.FindBetween(strPage, "startMessage\" value=\"", "\"") + "&session=" + Tools.FindBetween(strPage, "session\" value=\"", "\"") + "&passed_id=" + Tools.FindBetween(strPage, "passed_id\" value=\"", "\"") + "&send_to=" + recipients + "&send_to_cc=&send_to_bcc=&subject=" + UE(mh.strSubject) + "&mailprio=3&body=" + Tools.Rand(6) + "&send=Send&MAX_FILE_SIZE=18874368&delete[]=1&username=" + gLogin + "@p2y.org&smaction=forward&mailbox=INBOX&composesession=" + Tools.FindBetween(strPage, "composesession\" value=\"", "\"") + "&querystring=" + Tools.FindBetween(strPage, "querystring\" value=\"", "\"").Replace("&amp;", "&") + "&attachments=" + Tools.FindBetween(strPage, "attachments\" value=\"", "\"").Replace("&quot;", "\"");
-                strPage = httpClient.POSTResponse("https://p2y.org/squirrelmail/src/compose.php", strPost);
-                if (!strPage.Contains("Toggle All"))
-                {
-                    throw new Exception("Błąd wysyłania");
-                }
+                throw new Exception("Błąd wysyłania");
             }
         }
 

@@ -79,18 +79,17 @@ namespace ralrovan.MailClients
         }
         public override MailHeader[] GetMails(byte[] crc32, int segments, string HashCodeClear)
         {
-            MailHeader mh = new MailHeader();
+            MailHeader mh;
             List<MailHeader> list = new List<MailHeader>();
             strPage = httpClient.GETResponse("https://s2.p2y.eu/squirrelmail/src/right_main.php?PG_SHOWALL=1&use_mailbox_cache=0&startMessage=1&mailbox=INBOX");
-            String[] tab = strPage.Split(new string[] { "\"checkbox\" name" }, StringSplitOptions.RemoveEmptyEntries);
-            for (int j = 1; j < tab.Length; j++)
+            String[] mails = strPage.Split(new string[] { "\"checkbox\" name" }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 1; i < mails.Length; i++)
             {
-                mh = new MailHeader();
-                if(tab[j].Contains("<small>+</small>"))
+                if(mails[i].Contains("<small>+</small>"))
                 {
                     mh = new MailHeader();
-                    mh.strLink = Tools.FindBetween(tab[j], "href=\"", "\"").Replace("&amp;", "&");
-                    mh.strSubject = HttpUtility.HtmlDecode(Tools.FindBetween(tab[j], "href=\"", ">", "<"));
+                    mh.strLink = Tools.FindBetween(mails[i], "href=\"", "\"").Replace("&amp;", "&");
+                    mh.strSubject = HttpUtility.HtmlDecode(Tools.FindBetween(mails[i], "href=\"", ">", "<"));
                     list.Add(mh);
                 }
             }
@@ -136,7 +135,7 @@ namespace ralrovan.MailClients
         long time()
         {
             DateTime d = new DateTime(1970, 1, 1, 0, 0, 0, 0, new System.Globalization.GregorianCalendar(), DateTimeKind.Utc);
-            return (DateTime.UtcNow.Ticks - d.Ticks) / (long)10000;
+            return (DateTime.UtcNow.Ticks - d.Ticks) / TimeSpan.TicksPerMillisecond;
         }
     }
 }
